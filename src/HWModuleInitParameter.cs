@@ -3,7 +3,9 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
     using System;
     using System.Collections.Generic;
 
+    using torneTec.HostCoreServer.CoreXMLSerializerClass;
     using torneTec.HostCoreServer.HWSystem.Frame;
+    using torneTec.HostCoreServer.Serialization;
 
     /// <summary>
     /// Provides something like a data struct which countains all relevant engine load parameters.
