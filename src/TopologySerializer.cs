@@ -887,21 +887,17 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
         }
 
         /// <summary>
-        /// Yields the start node, then recurses into the grandchildren only. Direct children of
-        /// each visited node are not yielded, so their elements are not filtered.
+        /// Yields the start node, then every node below it, each once, so that the elements of
+        /// the whole tree are filtered.
         /// </summary>
         private static IEnumerable<ICoreSerializeNode> TraverseNodes(ICoreSerializeNode sn)
         {
             yield return sn;
             for (var i = 0; i < sn.Nodes.Count; i++)
             {
-                var node = sn.Nodes.Item(i);
-                for (var j = 0; j < node.Nodes.Count; j++)
+                foreach (var next in TraverseNodes(sn.Nodes.Item(i)))
                 {
-                    foreach (var next in TraverseNodes(node.Nodes.Item(j)))
-                    {
-                        yield return next;
-                    }
+                    yield return next;
                 }
             }
         }
