@@ -116,7 +116,7 @@ namespace torneTec.HostCoreServer.HWSystem.Frame.Builder
             this.deviceName = deviceName;
         }
 
-        public virtual string DeviceName => deviceName ?? Topology.DeviceName;
+        public virtual string DeviceName => deviceName ?? Topology?.DeviceName;
 
         public ModulePosition ModulePosition { get; }
 
