@@ -104,6 +104,8 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
                     var deserializer = CreateMigrateDesrializer();
                     if (deserializer != null)
                     { 
+                        // The reader above has read the stream to its end; the migrater reads it again.
+                        stream.Seek(0, SeekOrigin.Begin);
                         topology = deserializer.Deserialize(stream);
                     }
                     else
@@ -681,7 +683,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             {
                 if (HasNoConnector(topology))
                 {
-                    builder.CreateConnector("Connector", new ModulePosition(1, 1, 1, 1, 1, 0, "CON"), null);
+                    Builder.CreateConnector("Connector", new ModulePosition(1, 1, 1, 1, 1, 0, "CON"), null);
                 }
             }
         }

@@ -31,10 +31,10 @@ namespace torneTec.HostCoreServer.HWSystem.Frame.Builder
         INodeCreator GetNodeCreator(string name);
     }
 
-    /// <summary>Builds one topology at a time: each object it creates is added to the last topology created.</summary>
+    /// <summary>Builds one topology at a time: each object it creates is added to the last topology created by any builder.</summary>
     public class TopologyBuilder : ITopologyBuilder, INodeCreator
     {
-        private Topology topology;
+        private static Topology topology;
 
         public ITopology CreateTopology(string name, ModulePosition position, INode properties)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using torneTec.HostCoreServer.CoreXMLSerializerClass;
 using torneTec.HostCoreServer.HWSystem.DataStorage;
@@ -152,7 +153,7 @@ public class TopologySerializerTests
     }
 
     [Fact]
-    public void LoadingAnEmptyNameThrowsAndAnOldFormatLogsThatNoMigraterIsFound()
+    public void LoadingAnEmptyNameThrowsAndAnOldFormatGoesToTheMigraterIfOneIsFound()
     {
         Assert.Throws<ArgumentNullException>(() => new TopologySerializer().Deserialize(""));
         var error = Console.Error;
@@ -168,6 +169,12 @@ public class TopologySerializerTests
             Console.SetError(error);
         }
         Assert.Equal(2, log.ToString().Split("No migrater found").Length - 1);
+
+        // Loaded only now, so that it is not found above: the migrater gets the whole stream, and
+        // the SmartHil system it gives, with no CON, gets the default connector.
+        Assembly.Load("Migrater");
+        var migrated = LoadStream("<HWTopology Version=\"1\">" + SystemXml.Replace(">Dev<", ">SmartHil<") + "</HWTopology>");
+        Assert.Equal(new[] { "System", "CON" }, migrated.GetElements(null).Select(e => e.ModulePosition.ModuleType));
     }
 
     [Fact]
