@@ -49,8 +49,8 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
         private const string Wiring = "Wiring";
 
         private readonly ILogger logger = LoggerFactory.GetLogger(typeof(TopologySerializer));
-        private readonly Regex matchserializer1 = new Regex("<HWTopology.*>", RegexOptions.Singleline);
-        private readonly Regex matchserializer2 = new Regex("<Document.*>", RegexOptions.Singleline);
+        private readonly Regex topologyRootPattern = new Regex("<HWTopology.*>", RegexOptions.Singleline);
+        private readonly Regex documentRootPattern = new Regex("<Document.*>", RegexOptions.Singleline);
         private readonly object syncRoot = new object();
         private IModulePositionCompare compare;
         private string deviceName = "";
@@ -115,7 +115,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
                 }
                 else
                 {
-                    DoSerialize(node);
+                    DeserializeElements(node);
                 }
             }
             if (topology != null)
@@ -261,7 +261,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
 
         /// <summary>
         /// The XML node name selects the builder call. Unknown names return null and are skipped by
-        /// DoSerialize. The names must stay in step with the module types written by
+        /// DeserializeElements. The names must stay in step with the module types written by
         /// RecurseSerialization.
         /// </summary>
         protected virtual IHardwareObject DeserializeElement(ICoreSerializeNode rootNode)
@@ -351,11 +351,11 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
         }
 
         /// <summary>
-        /// path is read as plain XML through InternalSerialize2; serializerType is not used.
+        /// path is read as plain XML through ReadXmlFile; serializerType is not used.
         /// </summary>
         private ICoreSerializeNode ChooseAndDeserialize(string path, int serializerType)
         {
-            return InternalSerialize2(path);
+            return ReadXmlFile(path);
         }
 
         private INode CreateConsistentNode(string name)
@@ -441,10 +441,10 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
         {
             // The first child node is expected to be Properties. Its Name attribute names the
             // data-model node, which then reads its own content from that node.
-            var name = pVal.Nodes.Item(0);
-            var node = CreateConsistentNode(name.Attributes.Item(Name).Value);
+            var propertiesNode = pVal.Nodes.Item(0);
+            var node = CreateConsistentNode(propertiesNode.Attributes.Item(Name).Value);
             var serializeElement = GetSerializableElement(node);
-            serializeElement?.Read(name);
+            serializeElement?.Read(propertiesNode);
             return node;
         }
 
@@ -634,13 +634,13 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             }
             else
             {
-                DoSerialize(pVal);
+                DeserializeElements(pVal);
             }
 
             return topology;
         }
 
-        private void DoSerialize(ICoreSerializeNode rootNode)
+        private void DeserializeElements(ICoreSerializeNode rootNode)
         {
             for (var i = 0; i < rootNode.Nodes.Count; i++)
             {
@@ -688,7 +688,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             }
         }
 
-        private ICoreSerializeNode InternalSerialize(string path)
+        private ICoreSerializeNode ReadCoreXmlFile(string path)
         {
             var serializer = CreateCoreSerializer();
             serializer.Open(CoreSerializeModes.Read, path);
@@ -696,7 +696,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             return serializer.RootNode;
         }
 
-        private ICoreSerializeNode InternalSerialize2(string path)
+        private ICoreSerializeNode ReadXmlFile(string path)
         {
             using (TextReader tr = new StreamReader(path))
             {
@@ -987,24 +987,24 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             {
                 return;
             }
-            var node = 0;
+            var row = 0;
             foreach (var t in array)
             {
                 // Rows are named Slot01, Slot02 and so on. The reader goes by element order, not
                 // by these names.
-                SerializeArray(sn.Elements.Create(Slot + (node + 1).ToString("D2", CultureInfo.InvariantCulture)), t);
-                node++;
+                SerializeArray(sn.Elements.Create(Slot + (row + 1).ToString("D2", CultureInfo.InvariantCulture)), t);
+                row++;
             }
         }
 
-        private static void SerializeRack(ICoreSerializeNode pVal, IHWMemento board)
+        private static void SerializeRack(ICoreSerializeNode pVal, IHWMemento rack)
         {
-            SerializeHardwareObject(board, pVal);
+            SerializeHardwareObject(rack, pVal);
         }
 
-        private static void SerializeRouting(ICoreSerializeNode sn, IHWMemento properties, string routingType)
+        private static void SerializeRouting(ICoreSerializeNode sn, IHWMemento board, string routingType)
         {
-            var mapping = (uint[][])properties.GetInventory(routingType);
+            var mapping = (uint[][])board.GetInventory(routingType);
             if (mapping != null)
             {
                 SerializeMultiDimArray(sn, mapping);
