@@ -35,7 +35,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
         private const string DigOutMask = "DigOutMask";
         private const string DigitalChannelMap = "DigitalChannelMap";
         private const string DigitalRouting = "DigitalRouting";
-        private const string GenericFlagsConst = "GenericFlags";
+        private const string GenericFlags = "GenericFlags";
         private const string InternalWiring = "InternalWiring";
         private const string IoChnlMap = "IoChnlMap";
         private const string Name = "Name";
@@ -101,7 +101,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
 
                 if (IsMigrateRequired(node))
                 {
-                    var deserializer = CreateMigrateDesrializer();
+                    var deserializer = CreateMigrateDeserializer();
                     if (deserializer != null)
                     { 
                         // The reader above has read the stream to its end; the migrater reads it again.
@@ -154,7 +154,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             nodeCount++;
             // GenericFlags and DiagInfoMask are required here; a missing element makes Item fail,
             // although GetModuleInventory treats both as optional and defaults them to 0.
-            var genericFlags = Convert.ToInt32(pVal.Elements.Item(GenericFlagsConst).Value, CultureInfo.InvariantCulture);
+            var genericFlags = Convert.ToInt32(pVal.Elements.Item(GenericFlags).Value, CultureInfo.InvariantCulture);
             var diagInfoMask = Convert.ToInt32(pVal.Elements.Item(DiagInfoMask).Value, CultureInfo.InvariantCulture);
             return new HWModuleInitParameter(anaChnlMap, digChnlMap, iopChnlMap,
                                                            digInMask, digOutMask, chanCount, genericFlags, diagInfoMask);
@@ -201,13 +201,13 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             {
                 diagInfoMask = (int)properties.GetInventory(DiagInfoMask);
             }
-            var GenericFlags = 0;
-            if (properties.GetInventory(GenericFlagsConst) != null)
+            var genericFlags = 0;
+            if (properties.GetInventory(GenericFlags) != null)
             {
-                GenericFlags = (int)properties.GetInventory(GenericFlagsConst);
+                genericFlags = (int)properties.GetInventory(GenericFlags);
             }
             return new HWModuleInitParameter(anaChnlMap, digChnlMap, iopChnlMap,
-                                                           digInMask, digOutMask, chanCount, GenericFlags, diagInfoMask);
+                                                           digInMask, digOutMask, chanCount, genericFlags, diagInfoMask);
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             SerializeMultiDimArray(n.Nodes.Create(IoChnlMap), inventoryData.IopChnlMap);
             SerializeMultiDimArray(n.Nodes.Create(AnalogChannelMap), inventoryData.AnaChnlMap);
             SerializeMultiDimArray(n.Nodes.Create(DigitalChannelMap), inventoryData.DigChnlMap);
-            n.Elements.Create(GenericFlagsConst).Value = inventoryData.GenericFlags;
+            n.Elements.Create(GenericFlags).Value = inventoryData.GenericFlags;
             n.Elements.Create(DiagInfoMask).Value = inventoryData.DiagInfoMask;
         }
 
@@ -333,7 +333,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             var dummy = pVal.Version;
         }
 
-        private static void CheckIfNewMountingParamter(IHWModule obj)
+        private static void CheckIfNewMountingParameter(IHWModule obj)
         {
             var dummy = obj.Properties;
         }
@@ -363,7 +363,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             return Builder.GetNodeCreator("DataModel").CreateNode(name);
         }
 
-        private IDeserializer CreateMigrateDesrializer()
+        private IDeserializer CreateMigrateDeserializer()
         {
             Logger.Debug("Migrating Hardwaretopology");
             // The migration reader is found by its attribute, with System "RapidPro" and
@@ -460,7 +460,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
                         {"IopChnlMap", moduleParam.IopChnlMap},
                         {DigInMask, moduleParam.DigInMask},
                         {"ChnlCnt", moduleParam.SlotChanNo},
-                        {GenericFlagsConst, moduleParam.GenericFlags},
+                        {GenericFlags, moduleParam.GenericFlags},
                         {DiagInfoMask, moduleParam.DiagInfoMask},
                         {DigOutMask, moduleParam.DigOutMask}
                     };
@@ -469,7 +469,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             // earlier. In this method, DeserializeHardwareObject → DeserializeDMData →
             // CreateConsistentNode has already called it.
             var module = (IHWModule)builder.CreateHardwareObject(info);
-            CheckIfNewMountingParamter(module);
+            CheckIfNewMountingParameter(module);
             CheckIfPluginWasInstalledDuringSerialisation(module);
             return module;
         }
@@ -622,7 +622,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             // is returned unchanged, which is null on a new instance.
             if (IsMigrateRequired(pVal))
             {
-                var deserializer = CreateMigrateDesrializer();
+                var deserializer = CreateMigrateDeserializer();
                 if (deserializer != null)
                 {
                     topology = deserializer.Deserialize(path);
