@@ -330,12 +330,12 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
         /// </summary>
         private static void CheckIfCorrectVersion(ICoreSerializeNode pVal)
         {
-            var dummy = pVal.Version;
+            _ = pVal.Version;
         }
 
         private static void CheckIfNewMountingParameter(IHWModule obj)
         {
-            var dummy = obj.Properties;
+            _ = obj.Properties;
         }
 
         private static void CheckIfPluginWasInstalledDuringSerialisation(IHWModule obj)
@@ -346,7 +346,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             // Node that has one.
             if (node != null && node.ConsistentNode.TryGetNode("Mounting Parameters", out consistentNode))
             {
-                var dummy1 = consistentNode.Count;
+                _ = consistentNode.Count;
             }
         }
 
@@ -669,8 +669,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
 
         private static ICoreSerialize GetSerializableElement(INode node)
         {
-            var serializeElement = (node as IDataModelNode)?.ConsistentNode as ICoreSerialize;
-            return serializeElement;
+            return (node as IDataModelNode)?.ConsistentNode as ICoreSerialize;
         }
 
         /// <summary>
@@ -700,9 +699,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
         {
             using (TextReader tr = new StreamReader(path))
             {
-                var xs = new XmlSerializer();
-                var node = xs.Read(tr);
-                return node;
+                return new XmlSerializer().Read(tr);
             }
         }
 
@@ -974,7 +971,7 @@ namespace torneTec.HostCoreServer.HWSystem.Serialization
             SerializeHardwareObject(cnNode, pVal);
             SerializeIOComponents(pVal, cnNode);
 
-            var wiring = ((IHWMemento)cnNode).GetInventory(Wiring);
+            var wiring = cnNode.GetInventory(Wiring);
             if (wiring != null)
             {
                 pVal.Elements.Create(Wiring).Value = wiring;
